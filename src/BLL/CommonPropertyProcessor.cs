@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using DataLoader.Common.Model;
 using GmgPsg.PostcodeDb;
-using Thinkproperty.Applications.Common;
-using Vebra.Web.Model.DataModels;
-using Vebra.Web.Model;
+using Telderix.Applications.Common;
+using Teldalin.Web.Model.DataModels;
+using Teldalin.Web.Model;
 
 namespace DataLoader.Common.BLL
 {

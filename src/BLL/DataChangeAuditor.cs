@@ -101,7 +101,7 @@ namespace DataLoader.Common.BLL
         public void AuditInsert(int propId, int dbType, int status, int price, int? pricepcm, int? pricequarterly,
             int? priceperannum, int? pricePeriod, bool reinsert)
         {
-            AuditChange(propId, dbType, status, reinsert ? DataChangeType.Reinsert : DataChangeType.Insert, price,
+            AuditChange(propId, dbType, status, reinsert ? DataChangeType.ReInsert : DataChangeType.Insert, price,
                 pricepcm, pricequarterly, priceperannum, pricePeriod);
         }
 

@@ -6,8 +6,8 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using DataLoader.Common.Model;
-using Thinkproperty.Applications.Common;
-using Vebra.Web.Model.DataModels;
+using Telderix.Applications.Common;
+using Teldalin.Web.Model.DataModels;
 
 namespace DataLoader.Common.BLL
 {
@@ -114,6 +114,8 @@ namespace DataLoader.Common.BLL
                             {
                                 model.Name = "";
                                 TraceIt.Singleton.LogError("UNC path not trusted {0} ignoring file", model.Url);
+                                model.Url = "";
+                                continue; // move onto next model
                             }
                         }                    
                         else if (!model.Url.ToLower().StartsWith("http"))

@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Data;
-using GmgPsg.PostcodeDb.Common.Util;
 using System.Linq;
 using System.Data.Common;
 using System.Drawing.Imaging;
-using Vebra.Web.Model.DataModels;
-using Vebra.Web.Utils;
-using Thinkproperty.Applications.Common;
+using Teldalin.Web.Model.DataModels;
+using Teldalin.Web.Utils;
+using Telderix.Applications.Common;
 
 namespace DataLoader.Common.DAL
 {

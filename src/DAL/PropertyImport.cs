@@ -5,11 +5,11 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
-using Thinkproperty.Applications.Common;
-using Vebra.Web.Model;
-using Vebra.Web.Caching;
-using Vebra.Web.Model.DataModels;
-using Vebra.Web.Utils;
+using Telderix.Applications.Common;
+using Teldalin.Web.Model;
+using Teldalin.Web.Caching;
+using Teldalin.Web.Model.DataModels;
+using Teldalin.Web.Utils;
 using System.IO;
 using GmgPsg.PostcodeDb;
 
@@ -1659,7 +1659,7 @@ namespace DataLoader.Common.DAL
         private bool UpdateRooms(PropertyImportModel prop)
         {
             bool updated = false;
-            if (prop.UpdateRooms == PropertyImportModel.Rooms.LeaveAlone)
+            if (prop.UpdateRooms == PropertyImportModel.Rooms.None)
             {
                 return false;
             }
@@ -1732,7 +1732,7 @@ namespace DataLoader.Common.DAL
         public bool UpdateFiles(PropertyImportModel prop)
         {
             bool updated = false;
-            // None leaves files untouched. MediaOnly limits matching and deletion to stored
+            // None leaves files untouched. OnlyTours limits matching and deletion to stored
             // Virtual360 files.
             if (prop.UpdateFiles == PropertyImportModel.Files.None)
             {
@@ -1759,9 +1759,9 @@ namespace DataLoader.Common.DAL
                 var existingFilesDictionary = new Dictionary<int, InternalFileModel>(existingFiles.Count);
                 foreach (var file in existingFiles)
                 {
-                    // Under MediaOnly, any other stored file type is left out of the dictionary,
+                    // Under OnlyTours, any other stored file type is left out of the dictionary,
                     // so it is never matched and never deleted.
-                    if (prop.UpdateFiles != PropertyImportModel.Files.MediaOnly || file.FileType == ExternalFileType.Virtual360)
+                    if (prop.UpdateFiles != PropertyImportModel.Files.OnlyTours || file.FileType == ExternalFileType.Virtual360)
                     {
                         existingFilesDictionary.Add(file.ID, file);
                     }
