@@ -132,7 +132,7 @@ public sealed class TdsReader
             case 0x68:
                 return b[0] != 0;
             case 0x6D:
-                return length == 4 ? BitConverter.ToSingle(b, 0) : (object)BitConverter.ToDouble(b, 0);
+                return length == 4 ? (double)BitConverter.ToSingle(b, 0) : BitConverter.ToDouble(b, 0);
             case 0x6E:
                 long money = length == 4 ? BitConverter.ToInt32(b, 0) : ((long)BitConverter.ToInt32(b, 0) << 32) | BitConverter.ToUInt32(b, 4);
                 return money / 10000m;
