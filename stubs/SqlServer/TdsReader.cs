@@ -5,6 +5,8 @@ namespace SqlServerStandIn;
 
 public sealed class TdsReader
 {
+    // The collation the stand-in announces (sort id 52) encodes varchar in code page 1252.
+    private static readonly Encoding VarCharEncoding = Encoding.GetEncoding(1252);
     private readonly byte[] data;
     private int position;
 
@@ -18,7 +20,7 @@ public sealed class TdsReader
 
     public byte Byte() => data[position++];
 
-    public int UShort() => Take(2) is var b ? b[0] | (b[1] << 8) : 0;
+    public int UShort() => BitConverter.ToUInt16(Take(2), 0);
 
     public int Int() => BitConverter.ToInt32(Take(4), 0);
 
@@ -67,9 +69,9 @@ public sealed class TdsReader
             case 0xAF: // CHAR
             {
                 int maxLength = UShort();
-                var encoding = CollationEncoding(Take(5));
+                Take(5); // collation
                 var bytes = maxLength == 0xFFFF ? Plp() : ShortLengthBytes();
-                return bytes == null ? DBNull.Value : (type == 0xE7 || type == 0xEF ? Encoding.Unicode : encoding).GetString(bytes);
+                return bytes == null ? DBNull.Value : (type == 0xE7 || type == 0xEF ? Encoding.Unicode : VarCharEncoding).GetString(bytes);
             }
             case 0xA5: // VARBINARY
             case 0xAD: // BINARY
@@ -82,19 +84,13 @@ public sealed class TdsReader
             case 0x63: // NTEXT
             {
                 Int();
-                var encoding = CollationEncoding(Take(5));
+                Take(5); // collation
                 int length = Int();
-                return length == -1 ? DBNull.Value : (type == 0x63 ? Encoding.Unicode : encoding).GetString(Take(length));
+                return length == -1 ? DBNull.Value : (type == 0x63 ? Encoding.Unicode : VarCharEncoding).GetString(Take(length));
             }
             default:
                 throw new StandInException(8016, "The stand-in does not read parameters of TDS type 0x" + type.ToString("X2") + ".");
         }
-    }
-
-    private static Encoding CollationEncoding(byte[] collation)
-    {
-        // Sort id 52 (and any other the stand-in sends) is code page 1252.
-        return Encoding.GetEncoding(1252);
     }
 
     private byte[] ShortLengthBytes()
