@@ -193,8 +193,10 @@ namespace DataLoader.Common.Tests
 
             var byKey = Db.Listing(firm, 1);
             byKey.PropID = -1;
+            byKey.UpdateRooms = PropertyImportModel.Rooms.None;
             import.UpdateSolexProperty(byKey);
             Assert.Equal(1, Db.Count("SELECT COUNT(*) FROM MasterFiles WHERE file_propid = @p0", id));
+            Assert.Equal("14' x 10'", Db.Scalar("SELECT room_imperial FROM Rooms WHERE room_propid = @p0", id));
             Assert.Equal(new[] { id, id }, report.UpdatedProperties);
 
             var unknown = new PropertyImportModel { FirmID = firm, BranchID = 1, SolexWebCode = "nope" };
