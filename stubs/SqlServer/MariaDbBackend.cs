@@ -46,11 +46,6 @@ public sealed class MariaDbBackend : IDisposable
         {
             Run(command, response, columnTypes, isRpc ? (byte)0xFF : (byte)0xFD);
         }
-        if (isRpc)
-        {
-            response.ReturnStatus(0);
-            response.Done(0, TokenWriter.CurCmdOther, 0, 0xFE);
-        }
     }
 
     public void ExecuteProcedure(string name, List<KeyValuePair<string, object>> parameters, TokenWriter response)
@@ -96,8 +91,6 @@ public sealed class MariaDbBackend : IDisposable
             command.CommandText = sql.Append(')').ToString();
             Run(command, response, null, 0xFF);
         }
-        response.ReturnStatus(0);
-        response.Done(0, TokenWriter.CurCmdOther, 0, 0xFE);
     }
 
     private MySqlCommand Command(string sql, List<KeyValuePair<string, object>> parameters)

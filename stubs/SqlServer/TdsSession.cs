@@ -203,6 +203,8 @@ public sealed class TdsSession
         {
             backend.ExecuteProcedure(procedure, parameters, response);
         }
+        response.ReturnStatus(0);
+        response.Done(0, TokenWriter.CurCmdOther, 0, 0xFE);
     }
 }
 
