@@ -381,10 +381,14 @@ namespace DataLoader.Common.BLL
                             path.Add(model.SourceFile);
                     }
 
-                    if (path.Count > 1)
+                    if (path.Count < 2)
                     {
-                        ImageMerge.JoinImages(path, newFileName, ImageFormat.Gif, true);
+                        // nothing to join, so the floorplans stay as they are
+                        RemoveEmptyEntries(prop);
+                        return;
                     }
+
+                    ImageMerge.JoinImages(path, newFileName, ImageFormat.Gif, true);
 
                     bool first = true;
 

@@ -110,6 +110,22 @@ namespace DataLoader.Common.Tests
         }
 
         [Fact]
+        public void JoinFloorplans_KeepsThePlansWhenFewerThanTwoOfTheirFilesExist()
+        {
+            WriteImage("plan1.png", 40, 30);
+            var prop = NewProperty(
+                new ExternalFileModel { FileType = ExternalFileType.FloorPlan, Url = "plan1.png" },
+                new ExternalFileModel { FileType = ExternalFileType.FloorPlan, Url = "missing.png", Index = 1 });
+            var processor = NewProcessor();
+            processor.DecorateFileUrls(prop);
+
+            processor.JoinFloorplans(prop);
+
+            Assert.Equal(new[] { ImageServer + "/tp/7/3/FLOORPLAN/123_2.png", ImageServer + "/tp/7/3/FLOORPLAN/123_3.png" },
+                prop.FileList.ConvertAll(file => file.Url));
+        }
+
+        [Fact]
         public void IsValidPath_AcceptsDriveAndUncPathsOnly()
         {
             Assert.True(ExternalFileProcessor.IsValidPath(@"C:\feeds\a.jpg"));
