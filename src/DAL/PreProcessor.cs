@@ -27,11 +27,11 @@ namespace DataLoader.Common.DAL
                 return "";
             }
 
-            // Each guard below tests the original untrimmed input rather than the builder, so a
-            // pattern produced only by an earlier replacement is never acted on. For example
+            // The entity guards test the original untrimmed input rather than the builder, so
             // "&amp;lt;" becomes "&lt;" and stays that way unless the input already held "&lt;"
-            // somewhere else.
-            StringBuilder lvStringBuilder = new StringBuilder(aValue.Trim());
+            // somewhere else. The guards after them test the decoded text. Smart quotes and dashes
+            // are mapped first, before the control stripping below would remove them.
+            StringBuilder lvStringBuilder = new StringBuilder(ReplaceCP1252Chars(aValue.Trim()));
 
             //We will perform the conversion returns conversions first, because the &lt; &gt; etc are not &eg
             if (aValue.Contains("\r\n")) {
@@ -60,6 +60,7 @@ namespace DataLoader.Common.DAL
             {
                 lvStringBuilder.Replace(@"&quot;", @"""");
             }
+            aValue = lvStringBuilder.ToString();
 
             if (aValue.Contains(@"<br>"))
             {
@@ -91,11 +92,10 @@ namespace DataLoader.Common.DAL
                 lvStringBuilder.Replace(@"<BR./>", @"<br/>");
             }
 
-            // This matches the literal two characters slash and n, so any text containing "/n"
-            // (for example "and/no") also gets a break tag.
-            if (aValue.Contains(@"/n"))
+            // This matches the literal two characters backslash and n, an escaped line break.
+            if (aValue.Contains(@"\n"))
             {
-                lvStringBuilder.Replace(@"/n", @"<br/>");
+                lvStringBuilder.Replace(@"\n", @"<br/>");
             }
 
             if (aValue.Contains(@"&#128;"))  // Euro symbol
@@ -114,9 +114,7 @@ namespace DataLoader.Common.DAL
                 }
             }
 
-            // Smart quote and dash mapping runs last, on the already trimmed and control-free
-            // text.
-            return ReplaceCP1252Chars(lvStringBuilder.ToString());
+            return lvStringBuilder.ToString();
         }
 
 
@@ -128,9 +126,8 @@ namespace DataLoader.Common.DAL
         /// <returns></returns>
         private static string ReplaceCP1252Chars(string input)
         {
-            // U+0091 to U+0097 are C1 control characters, yet they survive the control stripping
-            // in this method only if it has not already removed them. Char.IsControl treats them
-            // as control characters, so in this method they are removed before this mapping runs.
+            // U+0091 to U+0097 are C1 control characters, so this mapping must run before the
+            // control stripping in ReplaceEncodedEntity.
             var re = Regex.Replace(input, @"[\u0093\u0094]", "\"");
             re = Regex.Replace(re, @"[\u0091\u0092]", "'");
             //To handle some bad data sets
@@ -155,7 +152,7 @@ namespace DataLoader.Common.DAL
 
             StringBuilder lvStringBuilder = new StringBuilder(aValue.Trim());
 
-            // As above, the guards test the untrimmed input, so replacements never cascade.
+            // As above, the entity guards test the untrimmed input, so entities are decoded once.
             if (aValue.Contains(@"&amp;"))
             {
                 lvStringBuilder.Replace(@"&amp;", @"&");
@@ -179,6 +176,7 @@ namespace DataLoader.Common.DAL
             {
                 lvStringBuilder.Replace(@"&quot;", @"""");
             }
+            aValue = lvStringBuilder.ToString();
 
             if (aValue.Contains(@"<br>"))
             {
@@ -210,9 +208,9 @@ namespace DataLoader.Common.DAL
                 lvStringBuilder.Replace(@"<BR./>", @"<br/>");
             }
 
-            if (aValue.Contains(@"/n"))
+            if (aValue.Contains(@"\n"))
             {
-                lvStringBuilder.Replace(@"/n", @"<br/>");
+                lvStringBuilder.Replace(@"\n", @"<br/>");
             }
 
             if (aValue.Contains(@"&#128;"))  // Euro symbol

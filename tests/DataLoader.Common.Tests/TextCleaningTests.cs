@@ -13,6 +13,7 @@ namespace DataLoader.Common.Tests
 
             Assert.Equal("Hall & stairs<br/>Lounge <b>big</b><br/>\"Nice\" &euro;5", result);
             Assert.Equal("", PreProcessor.ReplaceEncodedEntity(null));
+            Assert.Equal("\"Nice\" - it's up/north<br/>next", PreProcessor.ReplaceEncodedEntity("\u0093Nice\u0094 \u0096 it\u0092s up/north\\nnext"));
         }
 
         [Fact]
@@ -21,6 +22,7 @@ namespace DataLoader.Common.Tests
             var result = PreProcessor.ReplaceEncodedEntityDescriptionOnly(" One &apos;two&apos;\r\nthree\u0001<br />four ");
 
             Assert.Equal("One 'two'\r\nthree<br/>four", result);
+            Assert.Equal("and/no<br/>more", PreProcessor.ReplaceEncodedEntityDescriptionOnly("and/no\\nmore"));
         }
 
         [Fact]
