@@ -176,6 +176,7 @@ namespace DataLoader.Common.DAL
                 catch (Exception humbug)
                 {
                     TraceIt.Singleton.LogError("Encountered a problem. Description: {0}.", humbug);
+                    throw;
                 }
                 finally
                 {

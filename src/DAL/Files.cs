@@ -30,8 +30,8 @@ namespace DataLoader.Common.DAL
             // The connection is reused across retries; Disconnect in finally closes it before the
             // next attempt.
             SqlConnection mFileConn = new SqlConnection();
-            // The list is created outside the retry loop, so a read that fails partway leaves
-            // earlier rows in it and a retry appends them again.
+            // The list is created outside the retry loop and emptied at the start of each attempt,
+            // so a retry after a read that failed partway does not append the earlier rows again.
             List<InternalFileModel> fileDetails = new List<InternalFileModel>();
 
             RetryManager rm = new RetryManager();
@@ -39,6 +39,7 @@ namespace DataLoader.Common.DAL
             while (rm.ShouldAttempt())
             {
                 rm.BeginAttempt();
+                fileDetails.Clear();
                 try
                 {
                     if (Connect(connectionString, mFileConn))
@@ -91,6 +92,7 @@ namespace DataLoader.Common.DAL
                 catch (Exception ex)
                 {
                     TraceIt.Singleton.LogError("We encountered a problem. Description: {0}.", ex);
+                    throw;
                 }
                 finally
                 {

@@ -26,11 +26,12 @@ namespace DataLoader.Common.DAL
 			var MasterFilesForScale = new Dictionary<int, InternalFileModel>();
 
 			var rm = new RetryManager();
-			// The loop runs for as long as RetryManager allows; rows added before a failed attempt
-			// stay in the dictionary, so a later attempt can hit duplicate keys.
+			// The loop runs for as long as RetryManager allows; each attempt starts with an empty
+			// dictionary, so rows read before a failed attempt are not added twice.
 			while (rm.ShouldAttempt())
 			{
 				rm.BeginAttempt();
+				MasterFilesForScale.Clear();
 				try
 				{
 					if (Connect(connectionString, conn))
@@ -117,9 +118,10 @@ namespace DataLoader.Common.DAL
 				}
 				catch (Exception e)
 				{
-					// Errors other than SqlException are only logged and the RetryManager is not
-					// told about them, so ShouldAttempt alone decides whether the loop runs again.
+					// Errors other than SqlException are logged and passed on to the caller, so a
+					// partly read dictionary is never returned as complete.
 					TraceIt.Singleton.LogError("Encountered a problem. Description: {0}.", e);
+					throw;
 				}
 				finally
 				{
@@ -128,8 +130,8 @@ namespace DataLoader.Common.DAL
 					Disconnect(conn);
 				}
 			}
-			// When every attempt fails, the dictionary is returned empty or partly filled rather
-			// than raising an error.
+			// When every attempt fails with a SqlException, the dictionary is returned empty or
+			// partly filled rather than raising an error.
 			return MasterFilesForScale;
 		}
 

@@ -43,18 +43,18 @@ namespace DataLoader.Common.DAL
                 {
                     TraceIt.Singleton.LogError("We Encountered a SQL problem get lortal list for  PropId {0}. Description: {1}.", propId, Telderix.Applications.Common.Util.ShowAllExceptions(SQLEx, false));
                     Telderix.Applications.Common.Util.HandleSqlException(Retry, SQLEx);
-
+                    // A failure that is not retried is passed on, so it never looks like a property
+                    // with no portals.
+                    if (!Retry.ShouldAttempt())
+                        throw;
                 }
                 catch (Exception Ex)
                 {
-                    // A non-SQL failure is logged but not passed to the retry manager, so whether
-                    // the loop runs again rests on RetryManager alone.
                     TraceIt.Singleton.LogError("We encountered a problem. Description: {0}.", Util.ShowAllExceptions(Ex, false));
+                    throw;
                 }
             }
 
-            // If every attempt fails, the result holds only the rows read so far, often none. That
-            // looks the same as a property with no portals.
             return portals.ToArray();
 
         }
@@ -113,7 +113,7 @@ namespace DataLoader.Common.DAL
 
             try
             {
-                // A failed read gives an empty array, and then every new guid is sent for insert.
+                // A failed read throws and is caught below, giving false with nothing changed.
                 Guid[] currentFeedGuids = GetPortalPerProperty(connectionString, propId);
              
                 // Compares as sets, so order and duplicates are ignored. A null newFeedGuids

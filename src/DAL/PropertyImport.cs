@@ -110,9 +110,11 @@ namespace DataLoader.Common.DAL
                 foreach (var dbtype in client.FeedDbtypes)
                 {
                     RetryManager attempts = new RetryManager();
+                    int firstOfPair = existingProperties.Count;
                     while (attempts.ShouldAttempt())
                     {
                         attempts.BeginAttempt();
+                        existingProperties.RemoveRange(firstOfPair, existingProperties.Count - firstOfPair);
                         try
                         {
                             using (SqlConnection dbConnection = new SqlConnection(connectionString))
@@ -134,10 +136,9 @@ namespace DataLoader.Common.DAL
                                     {
                                         while (reader.Read())
                                         {
-                                            // Rows are appended as they are read. If a later retry
-                                            // of the same pair succeeds, the ids read before the
-                                            // failure are still in the list, so the list may hold
-                                            // duplicates.
+                                            // Rows are appended as they are read. Each attempt
+                                            // first drops the ids that a failed attempt of the
+                                            // same pair appended.
                                             existingProperties.Add(reader.GetInt32(0));
                                         }
                                     }
@@ -1408,9 +1409,9 @@ namespace DataLoader.Common.DAL
                 foreach (var existingProperty in existingProperties)
                 {
                     // GetProperty supplies the four-part key that DeleteProperty looks up. A row
-                    // that has already gone yields a blank key and ends up as DeleteNotFound.
+                    // that has already gone yields a blank model with PropID 0 and is only logged.
                     var property = GetProperty(existingProperty);
-                    if (existingProperty > 0)
+                    if (property.PropID > 0)
                     {
                         if (!DeleteProperty(property))
                         {
@@ -1941,18 +1942,18 @@ namespace DataLoader.Common.DAL
             }
             string firstValue, secondValue;
 
-            // The value is rounded to the given places and then cut to dot + places characters,
-            // which keeps places - 1 decimals. For example, 51.1234567 becomes 51.123457 and is
-            // then cut to "51.12345". The text follows the current culture, so with a comma as
-            // decimal separator no dot is found and the whole rounded string is compared.
+            // The value is rounded to the given places and then cut to the dot and places
+            // decimals. For example, 51.1234567 becomes 51.123457 and stays "51.123457". The text
+            // follows the current culture, so with a comma as decimal separator no dot is found
+            // and the whole rounded string is compared.
             double first = Math.Round((double)val1, places);
             firstValue = first.ToString();
             int firstDot = firstValue.IndexOf('.');
-            firstValue = firstDot < 0 ? firstValue : firstValue.Substring(0, Math.Min(firstValue.Length, firstDot + places));
+            firstValue = firstDot < 0 ? firstValue : firstValue.Substring(0, Math.Min(firstValue.Length, firstDot + places + 1));
 
             secondValue = Math.Round((double)val2, places).ToString();
             int secondDot = secondValue.IndexOf('.');
-            secondValue = secondDot < 0 ? secondValue : secondValue.Substring(0, Math.Min(secondValue.Length, secondDot + places));
+            secondValue = secondDot < 0 ? secondValue : secondValue.Substring(0, Math.Min(secondValue.Length, secondDot + places + 1));
 
             return firstValue.Equals(secondValue);
         }

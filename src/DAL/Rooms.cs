@@ -24,14 +24,15 @@ namespace DataLoader.Common.DAL
             // A new connection object per call. Connect opens it on each attempt, and finally
             // disconnects it after each attempt.
             SqlConnection objConn = new SqlConnection();
-            // Filled across attempts. A retry after a partial read adds the rows again, so
-            // duplicates can occur.
+            // Emptied at the start of each attempt, so a retry after a partial read does not add
+            // the rows again.
             List<RoomModel> objRooms = new List<RoomModel>();
 
             RetryManager Retry = new RetryManager();
             while (Retry.ShouldAttempt())
             {
                 Retry.BeginAttempt();
+                objRooms.Clear();
                 try
                 {
                     if (Connect(connectionString, objConn))
@@ -95,6 +96,7 @@ namespace DataLoader.Common.DAL
                 catch (Exception Ex)
                 {
                     TraceIt.Singleton.LogError("Encountered a problem. Description: {0}.", Ex);
+                    throw;
                 }
                 finally
                 {

@@ -39,6 +39,9 @@ namespace DataLoader.Common.Tests
             var stored = Assert.Single(files.GetFiles(propId));
             Assert.Equal(new object[] { file.ID, ExternalFileType.FloorPlan, 3, new string('c', 50), "http://img.example/plan.gif" },
                 new object[] { stored.ID, stored.FileType, stored.Index, stored.Caption, stored.Url });
+
+            files.InsertFile(new ExternalFileModel { PropId = propId, Url = "http://img.example/2.jpg", Index = 4 });
+            Db.DeadlockOnce("ImageCopyService.GetFilesV4", () => Assert.Equal(2, files.GetFiles(propId).Count));
         }
 
         [Fact]
@@ -57,6 +60,9 @@ namespace DataLoader.Common.Tests
             Assert.Equal(new object[] { 77, "abc", 480, 640, file.Updated, null },
                 new object[] { stored.Crc32, stored.Sha1, stored.Height, stored.Width, stored.Updated, stored.StorageUrl });
             Assert.NotNull(stored.MediaUpdated);
+            masterFiles.InsertMasterFile(new ExternalFileModel { PropId = propId, Url = "http://img.example/2.jpg", Index = 1, Scale = 2 });
+            Db.DeadlockOnce("ImageCopyService.GetMasterFilesForScale", () => Assert.Equal(2, masterFiles.GetMasterFilesForScale(propId, 2).Count));
+            Db.Scalar("DELETE FROM MasterFiles WHERE file_propid = @p0 AND file_index = 1", propId);
             Assert.True(masterFiles.DeleteMasterFile(file.ID));
             Assert.Empty(masterFiles.GetMasterFilesForScale(propId, 2));
         }
@@ -70,6 +76,9 @@ namespace DataLoader.Common.Tests
             Assert.True(PortalPerProperty.UpdatePortalPerProperty(cs, propId, new[] { a, b }, "test"));
             Assert.False(PortalPerProperty.UpdatePortalPerProperty(cs, propId, new[] { b, a, a }, "test"));
             Assert.True(PortalPerProperty.UpdatePortalPerProperty(cs, propId, new[] { b, c }, "test"));
+            Assert.Equal(new[] { b, c }, stored());
+            Db.WithProcedure("ImageCopyService.GetPortalPerProperty", text => text.Replace("BEGIN", "BEGIN SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'Unavailable';"),
+                () => Assert.False(PortalPerProperty.UpdatePortalPerProperty(cs, propId, new[] { b }, "test")));
             Assert.Equal(new[] { b, c }, stored());
 
             Assert.False(PortalPerProperty.InsertPortalPerProperty(cs, propId, b, "test"));

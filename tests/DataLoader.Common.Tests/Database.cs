@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using System.Threading;
 using DataLoader.Common.BLL;
 using DataLoader.Common.Model;
@@ -81,6 +82,46 @@ namespace DataLoader.Common.Tests
                 Thread.Sleep(50);
             }
             return result;
+        }
+
+        /// <summary>
+        /// Runs action while a stored procedure of sql/ is changed by edit (its CREATE text in, the new one
+        /// out), then puts the procedure back.
+        /// </summary>
+        public static void WithProcedure(string procedure, Func<string, string> edit, Action action)
+        {
+            string original;
+            using (var connection = new SqlConnection(ConnectionString))
+            using (var command = new SqlCommand("SHOW CREATE PROCEDURE " + procedure, connection))
+            {
+                connection.Open();
+                using (var reader = command.ExecuteReader())
+                {
+                    reader.Read();
+                    original = Regex.Replace(reader.GetString(2), @"^CREATE DEFINER=\S+ PROCEDURE `\w+`", "CREATE OR REPLACE PROCEDURE " + procedure);
+                }
+            }
+            Scalar(edit(original));
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Scalar(original);
+            }
+        }
+
+        /// <summary>
+        /// Runs action while the first SELECT of a stored procedure fails at the second row it serves, once,
+        /// with a deadlock: SqlClient sees error 1205, which the DAL retries.
+        /// </summary>
+        public static void DeadlockOnce(string procedure, Action action)
+        {
+            Scalar("CREATE OR REPLACE TABLE TestRowsServed (n INT) ENGINE=MEMORY");
+            Scalar("CREATE OR REPLACE FUNCTION TestDeadlockAtSecondRow() RETURNS INT BEGIN INSERT INTO TestRowsServed VALUES (1); " +
+                "IF (SELECT COUNT(*) FROM TestRowsServed) = 2 THEN SIGNAL SQLSTATE '40001' SET MYSQL_ERRNO = 1213, MESSAGE_TEXT = 'Deadlock'; END IF; RETURN 0; END");
+            WithProcedure(procedure, text => new Regex(@"\sFROM\s").Replace(text, ", dbo.TestDeadlockAtSecondRow() AS test_deadlock FROM ", 1), action);
         }
 
         public static void AddClient(int clientId, int firmId, short branchId, bool emailReport, string emailTo, params byte[] dbTypes)

@@ -103,6 +103,18 @@ namespace DataLoader.Common.Tests
         }
 
         [Fact]
+        public void ProcessProperty_FailsWhenTheStoredRoomsCannotBeRead()
+        {
+            int id = Insert(Db.Listing(firm, 1));
+
+            Db.WithProcedure("ImageCopyService.GetRooms", text => text.Replace("room_description,", "NULL AS room_description,"),
+                () => Assert.False(import.ProcessProperty(Db.Listing(firm, 1))));
+
+            Assert.Empty(report.UpdatedProperties);
+            Assert.Equal(1, Db.Count("SELECT COUNT(*) FROM Rooms WHERE room_propid = @p0", id));
+        }
+
+        [Fact]
         public void ProcessProperty_RestoresADeletedListingUnderItsOldIdAndClient()
         {
             var original = Db.Listing(firm, 1);
@@ -162,6 +174,22 @@ namespace DataLoader.Common.Tests
             Assert.Equal(0, PropertyImport.PropertyExists(cs, Db.Listing(firm, 2)));
             Assert.Equal(kept.PropID, PropertyImport.PropertyExists(cs, Db.Listing(firm, 1)));
             Assert.Empty(nextImport.DeleteRestProperties());
+        }
+
+        [Fact]
+        public void DeleteRestProperties_KeepsTheFeedsListingsWhenReadingTheirIdsWasRetried()
+        {
+            Db.AddClient(firm, firm, 1, false, "", 1);
+            var feed = new[] { Db.Listing(firm, 1), Db.Listing(firm, 2) }.ToList();
+            feed.ForEach(listing => { listing.ClientID = firm; Insert(listing); });
+            var clients = ClientHelper.BuildClientList(feed, "");
+            import.Client.GetClientList(clients);
+
+            Db.DeadlockOnce("ImageCopyService.GetPropertyIds", () => import.StartProcessing(clients));
+            feed.ForEach(listing => import.ProcessProperty(listing));
+
+            Assert.Empty(import.DeleteRestProperties());
+            Assert.Equal(2, Db.Count("SELECT COUNT(*) FROM property WHERE prop_firmid = @p0", firm));
         }
 
         [Fact]
