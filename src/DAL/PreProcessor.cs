@@ -127,7 +127,7 @@ namespace DataLoader.Common.DAL
         private static string ReplaceCP1252Chars(string input)
         {
             // U+0091 to U+0097 are C1 control characters, so this mapping must run before the
-            // control stripping in ReplaceEncodedEntity.
+            // control stripping of the callers.
             var re = Regex.Replace(input, @"[\u0093\u0094]", "\"");
             re = Regex.Replace(re, @"[\u0091\u0092]", "'");
             //To handle some bad data sets
@@ -150,9 +150,10 @@ namespace DataLoader.Common.DAL
                 return "";
             }
 
-            StringBuilder lvStringBuilder = new StringBuilder(aValue.Trim());
+            StringBuilder lvStringBuilder = new StringBuilder(ReplaceCP1252Chars(aValue.Trim()));
 
-            // As above, the entity guards test the untrimmed input, so entities are decoded once.
+            // As above, smart quotes are mapped before the control stripping, and the entity guards
+            // test the untrimmed input, so entities are decoded once.
             if (aValue.Contains(@"&amp;"))
             {
                 lvStringBuilder.Replace(@"&amp;", @"&");

@@ -22,7 +22,7 @@ namespace DataLoader.Common.Tests
             var result = PreProcessor.ReplaceEncodedEntityDescriptionOnly(" One &apos;two&apos;\r\nthree\u0001<br />four ");
 
             Assert.Equal("One 'two'\r\nthree<br/>four", result);
-            Assert.Equal("and/no<br/>more", PreProcessor.ReplaceEncodedEntityDescriptionOnly("and/no\\nmore"));
+            Assert.Equal("'and/no'<br/>more", PreProcessor.ReplaceEncodedEntityDescriptionOnly("\u0091and/no\u0092\\nmore"));
         }
 
         [Fact]
