@@ -60,9 +60,9 @@ namespace DataLoader.Common.Tests
             Assert.Equal(new object[] { 77, "abc", 480, 640, file.Updated, null },
                 new object[] { stored.Crc32, stored.Sha1, stored.Height, stored.Width, stored.Updated, stored.StorageUrl });
             Assert.NotNull(stored.MediaUpdated);
-            masterFiles.InsertMasterFile(new ExternalFileModel { PropId = propId, Url = "http://img.example/2.jpg", Index = 1, Scale = 2 });
+            int second = masterFiles.InsertMasterFile(new ExternalFileModel { PropId = propId, Url = "http://img.example/2.jpg", Index = 1, Scale = 2 });
             Db.DeadlockOnce("ImageCopyService.GetMasterFilesForScale", () => Assert.Equal(2, masterFiles.GetMasterFilesForScale(propId, 2).Count));
-            Db.Scalar("DELETE FROM MasterFiles WHERE file_propid = @p0 AND file_index = 1", propId);
+            Assert.True(masterFiles.DeleteMasterFile(second));
             Assert.True(masterFiles.DeleteMasterFile(file.ID));
             Assert.Empty(masterFiles.GetMasterFilesForScale(propId, 2));
         }
