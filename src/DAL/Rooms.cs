@@ -55,32 +55,29 @@ namespace DataLoader.Common.DAL
                                     // Column 10 is used only when it comes back as Int32, so NULL
                                     // or another type gives null. The cast to byte drops the high
                                     // bits, so 300 becomes 44.
-                                    byte? tp = null;
-                                    object p = reader.GetValue(10);
-                                    if (p is Int32)
-                                        tp = (byte)(Int32)p;
-                                    int dbRoomType = reader.GetInt32(0); ;
+                                    byte? fileRef = null;
+                                    object fileRefValue = reader.GetValue(10);
+                                    if (fileRefValue is Int32)
+                                        fileRef = (byte)(Int32)fileRefValue;
+                                    int dbRoomId = reader.GetInt32(0);
                                     // Column 1 is read as a byte and widened to int, so the
                                     // procedure must return a tinyint there.
-                                    int dbRoomRef = (int)reader.GetByte(1);
+                                    int dbRoomIndex = reader.GetByte(1);
                                     int dbProp = reader.GetInt32(8);
                                     string dbRoomDesc = reader.GetString(2);
                                     string dbRoomName = reader.GetString(3);
                                     string dbRoomI = reader.GetString(4);
                                     string dbRoomM = reader.GetString(5);
                                     string dbRoomD = reader.GetString(7);
-                                    RoomModel objRoom;
-
-                                    objRoom = new RoomModel(dbRoomType,
-                                    dbRoomRef, dbProp,
+                                    RoomModel objRoom = new RoomModel(dbRoomId,
+                                    dbRoomIndex, dbProp,
                                     dbRoomDesc, 
                                     dbRoomName,
                                     dbRoomI, 
                                     dbRoomM,
-                                    dbRoomD, tp == null ? null : tp,
+                                    dbRoomD, fileRef,
                                     reader.GetByte(11));
                                     objRooms.Add(objRoom);
-                                    objRoom = null;
                                 }
                                 reader.Close();
                             }
