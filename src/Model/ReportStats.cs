@@ -171,12 +171,12 @@ namespace DataLoader.Common.Model
         {
             var sb = new StringBuilder();
 
-            string clientAddress1, clientAddress2;
-            if (audit.GetClientEmailReportDetails(AffectedClientIds.First(), out clientName, out clientAddress1, out clientAddress2))
+            string clientAddress, clientPostcode;
+            if (audit.GetClientEmailReportDetails(AffectedClientIds.First(), out clientName, out clientAddress, out clientPostcode))
             {
                 sb.AppendLine(clientName);
-                sb.AppendLine(clientAddress1);
-                sb.AppendLine(clientAddress2);
+                sb.AppendLine(clientAddress);
+                sb.AppendLine(clientPostcode);
             }
             else
             {
@@ -228,25 +228,25 @@ namespace DataLoader.Common.Model
         }
 
         /// <summary>
-        /// The parameter is a count, not ids. 0 gives "No properties were…", 1 uses the singular,
+        /// 0 gives "No properties were…", 1 uses the singular,
         /// and above that thousands separators are used, e.g. 1234 becomes "1,234".
         /// </summary>
-        private string FormatTotal(string actionType, int propIds)
+        private string FormatTotal(string actionType, int propertyCount)
         {
             string result;
-            if (propIds == 0)
+            if (propertyCount == 0)
             {
                 // Each total already ends in a newline and AppendLine adds another, so every total
                 // line is followed by a blank line.
                 result = string.Format("No properties were {0}.{1}", actionType, Environment.NewLine);
             }
-            else if (1 == propIds)
+            else if (1 == propertyCount)
             {
                 result = string.Format("1 property was {0}.{1}", actionType, Environment.NewLine);
             }
             else
             {
-                result = string.Format("{0} properties were {1}.{2}", propIds.ToString("#,##0"), actionType,
+                result = string.Format("{0} properties were {1}.{2}", propertyCount.ToString("#,##0"), actionType,
                                        Environment.NewLine);
             }
             return result;
@@ -256,16 +256,16 @@ namespace DataLoader.Common.Model
         {
             foreach (var item in list)
             {
-                string clientRef, address1, address2, address3;
+                string street, town, county, postcode;
                 if (deletedProperties)
                 {
-                    audit.GetPropertyDeletedEmailReportDetails(item, out clientRef, out address1, out address2, out address3);
+                    audit.GetPropertyDeletedEmailReportDetails(item, out street, out town, out county, out postcode);
                 }
                 else
                 {
-                    audit.GetPropertyEmailReportDetails(item, out clientRef, out address1, out address2, out address3);
+                    audit.GetPropertyEmailReportDetails(item, out street, out town, out county, out postcode);
                 }
-                sb.AppendFormat("{0} {1} {2} {3} (Our Reference: {4}){5}", clientRef, address1, address2, address3, item, Environment.NewLine);
+                sb.AppendFormat("{0} {1} {2} {3} (Our Reference: {4}){5}", street, town, county, postcode, item, Environment.NewLine);
             }
         }
 
