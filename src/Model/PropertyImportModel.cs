@@ -34,7 +34,7 @@ namespace DataLoader.Common.Model
         /// </summary>
         private Rooms updateRooms = new Rooms();
 
-        private string pStatus = "";
+        private string pAction = "";
         private string propIdOrg = "";
         private string pCurrency = "";
         private List<ExternalFileModel> files = new List<ExternalFileModel>();
@@ -47,8 +47,8 @@ namespace DataLoader.Common.Model
 
         public string Action
         {
-            get { return pStatus; }
-            set { pStatus = value; }
+            get { return pAction; }
+            set { pAction = value; }
         }
 
         public string FeedPropertyID
