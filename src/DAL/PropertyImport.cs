@@ -218,7 +218,7 @@ namespace DataLoader.Common.DAL
         /// </summary>
         public static int PropertyExists(string connectionString, PropertyImportModel objProp)
         {
-            int count = 0;
+            int propId = 0;
             StringBuilder query = new StringBuilder();
             query.Append("SELECT ISNULL((select prop_id from property where prop_firmid = @pfirmid and ");
             query.Append(" prop_branchid = @pbranchid and prop_propertyid = @propertyid and prop_systemid = @systemid),0)");
@@ -246,12 +246,12 @@ namespace DataLoader.Common.DAL
                             cmdselect.Parameters.AddWithValue("@systemid", objProp.SystemID);
                             IntervalTimer t = new IntervalTimer();
                             // ExecuteScalar returns an int here because of the ISNULL. If every
-                            // attempt fails, count stays 0 and the property is treated as not
+                            // attempt fails, propId stays 0 and the property is treated as not
                             // found.
-                            count = (int)cmdselect.ExecuteScalar();
+                            propId = (int)cmdselect.ExecuteScalar();
                             t.Stop();
 
-                            TraceIt.Singleton.LogVerbose("It took {0} to execute SQL. The property exists={1}. PropertyId={2}, FirmId={3}, BranchId={4}, SystemId={5}", t, count > 0, objProp.PropertyID, objProp.FirmID, objProp.BranchID, objProp.SystemID);
+                            TraceIt.Singleton.LogVerbose("It took {0} to execute SQL. The property exists={1}. PropertyId={2}, FirmId={3}, BranchId={4}, SystemId={5}", t, propId > 0, objProp.PropertyID, objProp.FirmID, objProp.BranchID, objProp.SystemID);
                         }
                     }
                     
@@ -267,7 +267,7 @@ namespace DataLoader.Common.DAL
                 }
             }
             
-            return count;
+            return propId;
         }
 
         /// <summary>
@@ -431,7 +431,7 @@ namespace DataLoader.Common.DAL
         /// </summary>
         private int SolexPropertyExists(PropertyImportModel objProp)
         {
-            int count = 0;
+            int propId = 0;
             string query = "select prop_id, prop_propertyid from property where prop_firmid = @pfirmid and prop_branchid = @pbranchid and prop_solexwebcode = @solexwebcode";
 
             RetryManager attempts = new RetryManager();
@@ -455,7 +455,7 @@ namespace DataLoader.Common.DAL
                                     // Only the first row is read. If several rows share the web
                                     // code, which one is returned depends on the order of the
                                     // query.
-                                    count = reader.GetInt32(0);
+                                    propId = reader.GetInt32(0);
                                     objProp.PropertyID = reader.GetInt32(1);
                                 }
                                 else
@@ -476,7 +476,7 @@ namespace DataLoader.Common.DAL
                     TraceIt.Singleton.LogError("Encountered a problem. Description: {0}.", e);
                 }
             }
-            return count;
+            return propId;
         }
 
         /// <summary>
@@ -621,8 +621,8 @@ namespace DataLoader.Common.DAL
                     {
                         //we have either just inserted the property or re-inserted it.
                         DataChangeAuditor.Singleton.AuditInsert(property.PropID, property.DBType,
-                        property.StatusValue, property.Price, new int?(property.PCMPrice),
-                        new int?(property.PriceQuarterly), new int?(property.PricePerAnnum), property.LetFrequency == null? (int?)null : (int)property.LetFrequency,
+                        property.StatusValue, property.Price, property.PCMPrice,
+                        property.PriceQuarterly, property.PricePerAnnum, property.LetFrequency == null? (int?)null : (int)property.LetFrequency,
                         identityFix);
 
                         if (property.PortalExclusionList != null)
@@ -727,8 +727,8 @@ namespace DataLoader.Common.DAL
                 // The change is audited before the UPDATE runs, so a failed update still leaves an
                 // audit entry.
                 DataChangeAuditor.Singleton.AuditUpdate(prop.PropID, prop.DBType,
-                    prop.StatusValue, prop.Price, new int?(prop.PCMPrice),
-                    new int?(prop.PriceQuarterly), new int?(prop.PricePerAnnum), prop.LetFrequency == null? (int?)null : (int)prop.LetFrequency);
+                    prop.StatusValue, prop.Price, prop.PCMPrice,
+                    prop.PriceQuarterly, prop.PricePerAnnum, prop.LetFrequency == null? (int?)null : (int)prop.LetFrequency);
 
 
                 var updateSql = new StringBuilder();
@@ -1482,7 +1482,7 @@ namespace DataLoader.Common.DAL
 
             if (val != null)
             {
-                result = (int)((float?)(val * 1000000));
+                result = (int)(val * 1000000);
             }
 
             return result;
@@ -1665,10 +1665,10 @@ namespace DataLoader.Common.DAL
                 return false;
             }
             // pick up all individual rooms (prop+file)
-            List<RoomModel> rm = rooms.GetRooms(prop.PropID);
-            var existingRooms = new Dictionary<int, RoomModel>(rm.Count);
+            List<RoomModel> storedRooms = rooms.GetRooms(prop.PropID);
+            var existingRooms = new Dictionary<int, RoomModel>(storedRooms.Count);
 
-            foreach (RoomModel r in rm)
+            foreach (RoomModel r in storedRooms)
             {
                 // Index must be unique per listing. A duplicate makes Add throw, and that
                 // exception is not caught here.
