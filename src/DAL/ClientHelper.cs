@@ -40,9 +40,9 @@ namespace DataLoader.Common.DAL
                     {
                         var client = feedClients[key];
                         // Each key lists each feed DB type once, however many properties share it.
-                        if (!client.FeedDbtypes.Contains((int)property.DBType))
+                        if (!client.FeedDbtypes.Contains(property.DBType))
                         {
-                            client.FeedDbtypes.Add((int)property.DBType);
+                            client.FeedDbtypes.Add(property.DBType);
                         }
                     }
                     else
@@ -50,7 +50,7 @@ namespace DataLoader.Common.DAL
                         // ClientID starts at 0 and stays 0 until GetClientList finds a matching
                         // row.
                         var client = new ClientConfigurationModel(0, 0, property.FirmID, property.BranchID);
-                        client.FeedDbtypes.Add((int)property.DBType);
+                        client.FeedDbtypes.Add(property.DBType);
                         feedClients.Add(key, client);
                     }
                 }
